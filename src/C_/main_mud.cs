@@ -44,8 +44,8 @@ namespace csharp_mud {
         private int  max_connections = 4,
                      connection_count = 0,
                      run_on_port = 4000;
-        private string path_one = ".\\characters",
-                       help_file = ".\\help.txt";
+        private string path_one = "./characters",
+                       help_file = "./help.txt";
         private bool acceptingConnections = true;
 
         public main_mud(){
@@ -108,8 +108,8 @@ namespace csharp_mud {
 
             temp_connection.sub_time = DateTime.Now;
             while(temp_connection.am_alive){
-                TimeSpan session_time = ( DateTime.Now - temp_connection.sub_time );
-                temp_connection.char_stats("add_timespan", session_time);
+                TimeSpan time_passed = ( DateTime.Now - temp_connection.sub_time );
+                temp_connection.char_stats("add_timespan", time_passed);
                 temp_connection.sub_time = DateTime.Now;
                 Thread.Sleep(100);
                 first_command = (string)temp_connection.en_or_de_queue("de", null);
@@ -313,8 +313,8 @@ namespace csharp_mud {
                                     (commands[0].ToLower() == "last".Substring(0,commands[0].Length) ) ){
                                     if( commands.Length > 1 && commands[1].Length > 2){
                                         string temp_name = commands[1].ToLower();
-                                        string temp_path_file = path_one + "\\" + temp_name.Substring(0,1) + 
-                                                    string.Format(@"\{0}.cha", temp_name);
+                                        string temp_path_file = path_one + "/" + temp_name.Substring(0,1) + 
+                                                    string.Format(@"/{0}.cha", temp_name);
                                         if( File.Exists(@temp_path_file) ){
                                             FileStream inf = new FileStream(temp_path_file, FileMode.Open, FileAccess.Read);
                                             BinaryFormatter binF = new BinaryFormatter();
@@ -356,9 +356,10 @@ namespace csharp_mud {
                                 if( (commands[0].Length <= "quit!".Length) &&
                                     (commands[0].ToLower() == "quit!".Substring(0,commands[0].Length) ) ){
                                     if( commands[0].Length == 5 ){
-                                        string temp_path_file = path_one +"\\"
+                                        string temp_path_file = path_one +"/"
                                                             +((string)temp_connection.char_stats("get_name", null)).Substring(0,1).ToLower()+
-                                            string.Format(@"\{0}.cha", (string)temp_connection.char_stats("get_name", null));
+                                            string.Format(@"/{0}.cha", ((string)temp_connection.char_stats("get_name", null)).ToLower());
+                                        Directory.CreateDirectory(Path.GetDirectoryName(temp_path_file));
                                         FileStream outf = new FileStream(temp_path_file, FileMode.Create, FileAccess.Write );
                                         BinaryFormatter binB = new BinaryFormatter();
                                             binB.Serialize(outf, (character)temp_connection.char_stats("get_file", null));
@@ -573,6 +574,7 @@ namespace csharp_mud {
                     string temp_name_stor = player_name.ToLower();
                     try{
                         all_Sockets("add", temp_name_stor, temp_connection, null);
+                        temp_connection.conn_name = temp_name_stor;
                     }
                     catch(Exception){
                         name_known = true;
@@ -587,8 +589,8 @@ namespace csharp_mud {
                 }
             }
             if( !too_many_tries ){
-                string path_name = path_one + "\\" + player_name.Substring(0,1) + 
-                                    string.Format(@"\{0}.cha", player_name.ToLower());
+                string path_name = path_one + "/" + player_name.Substring(0,1).ToLower() + 
+                                    string.Format(@"/{0}.cha", player_name.ToLower());
                 if( File.Exists( @path_name ) ){
                     FileStream file_in = new FileStream(path_name, FileMode.Open, FileAccess.Read );
                     BinaryFormatter formo = new BinaryFormatter();
@@ -782,9 +784,10 @@ namespace csharp_mud {
                     foreach( KeyValuePair<string, connection_info> one in all_sockets_list ){
                         if( one.Value.am_alive && one.Value.logged_in ){
                             save_count++;
-                            string temp_path_file = path_one +"\\"
+                            string temp_path_file = path_one +"/"
                                             + one.Key.Substring(0,1) +
-                                            string.Format(@"\{0}.cha", one.Key);
+                                            string.Format(@"/{0}.cha", one.Key);
+                            Directory.CreateDirectory(Path.GetDirectoryName(temp_path_file));
                             FileStream outf = new FileStream(temp_path_file, FileMode.Create, FileAccess.Write );
                             BinaryFormatter binB = new BinaryFormatter();
                             binB.Serialize(outf, (character)one.Value.char_stats("get_file", null) );
@@ -948,7 +951,7 @@ namespace csharp_mud {
                 }
                 else if( flag == "save" ){
                     if( File.Exists(help_file) ){
-                        File.Copy(help_file, ".\\help.bak", true);
+                        File.Copy(help_file, "./help.bak", true);
                     }
                     StreamWriter file_out = new StreamWriter( help_file, false );
                     int print_counter = 0;
