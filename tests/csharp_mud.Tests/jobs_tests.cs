@@ -179,7 +179,7 @@ namespace csharp_mud.Tests
         public void helpcreate_adds_a_topic_and_saves_the_help_file()
         {
             string before = File.ReadAllText("help.txt");
-            bool had_backup = File.Exists("help.bak");
+            string backup = File.Exists("help.bak") ? File.ReadAllText("help.bak") : null;
             client player = login("ivan");
             try
             {
@@ -216,7 +216,8 @@ namespace csharp_mud.Tests
             finally
             {
                 File.WriteAllText("help.txt", before);
-                if (!had_backup) File.Delete("help.bak");
+                if (backup == null) File.Delete("help.bak");
+                else File.WriteAllText("help.bak", backup);
                 mud.get_or_set_help("generate_topics", null, null);
             }
             quit(player);
