@@ -229,7 +229,7 @@ namespace csharp_mud {
                                         else if( commands[1] == "remove" ){
                                             if( commands.Length > 2 ){
                                                 if( help_contents.ContainsKey(commands[2]) ){
-                                                    help_contents.Remove(commands[2].ToLower());
+                                                    help_contents.Remove(commands[2]);
                                                     temp_connection.sendto(0, 
                                                         "Ok.  Removed " + commands[2].ToLower() + " from help.\r\n");
                                                 }
@@ -315,7 +315,7 @@ namespace csharp_mud {
                                         string temp_name = commands[1].ToLower();
                                         string temp_path_file = path_one + "/" + temp_name.Substring(0,1) + 
                                                     string.Format(@"/{0}.cha", temp_name);
-                                        if( File.Exists(@temp_path_file) ){
+                                        if( valid_name(temp_name) && File.Exists(@temp_path_file) ){
                                             FileStream inf = new FileStream(temp_path_file, FileMode.Open, FileAccess.Read);
                                             BinaryFormatter binF = new BinaryFormatter();
                                                 character temp_presonaility = (character)binF.Deserialize(inf);
@@ -947,7 +947,7 @@ namespace csharp_mud {
                     }
                 }
                 else if( flag == "set" ){
-                    help_contents.Add(sKey, sMatter);
+                    help_contents[sKey] = sMatter;
                 }
                 else if( flag == "save" ){
                     if( File.Exists(help_file) ){

@@ -79,7 +79,10 @@ namespace csharp_mud
         //insert us at the end
         public void Enqueue(string queued_in)
         {
-            priv_queue.Enqueue(queued_in);
+            lock (priv_queue)
+            {
+                priv_queue.Enqueue(queued_in);
+            }
         }
 
         //pull us from the front

@@ -205,6 +205,20 @@ namespace csharp_mud.Tests
                 string saved = File.ReadAllText("help.txt");
                 Assert.Contains("\ndragons\nDragons are big. \n#STOP\n", saved);
                 Assert.Equal(before, saved.Replace("dragons\nDragons are big. \n#STOP\n", ""));
+                //a topic that is there already takes the new text
+                player.send("helpcreate start");
+                player.send("helpcreate topic dragons");
+                player.send("helpcreate addline Dragons fly.");
+                player.send("helpcreate addwork");
+                player.send("help dragons");
+                player.wait_for("Dragons fly.");
+                player.send("helpcreate start");
+                player.send("helpcreate topic Orcs");
+                player.send("helpcreate addline Orcs are green.");
+                player.send("helpcreate addwork");
+                player.send("helpcreate remove Orcs");
+                player.send("help Orcs");
+                player.wait_for("No help topic with the name of Orcs exists");
                 player.send("helpcreate remove dragons");
                 player.wait_for("Ok.  Removed dragons from help.");
                 player.send("helpcreate start");
