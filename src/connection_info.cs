@@ -133,16 +133,16 @@ namespace csharp_mud
         }
 
         //"en" queues the data, "de" takes the next command off the queue.
-        public object en_or_de_queue(string temp, string q_data)
+        public object en_or_de_queue(string flag, string q_data)
         {
             lock (queue_up_coms)
             {
-                if (temp == "en")
+                if (flag == "en")
                 {
                     queue_up_coms.Enqueue(q_data);
                     return null;
                 }
-                else if (temp == "de")
+                else if (flag == "de")
                 {
                     return queue_up_coms.Dequeue();
                 }
@@ -150,75 +150,75 @@ namespace csharp_mud
             }
         }
 
-        public object char_stats(string temp, object change_obj)
+        public object char_stats(string flag, object change_obj)
         {
             lock (this_character)
             {
-                if (temp == "set_name")
+                if (flag == "set_name")
                 {
                     this_character.name = (string)change_obj;
                 }
-                else if (temp == "get_name")
+                else if (flag == "get_name")
                 {
                     return this_character.name;
                 }
-                else if (temp == "set_password")
+                else if (flag == "set_password")
                 {
                     this_character.password = (string)change_obj;
                 }
-                else if (temp == "get_password")
+                else if (flag == "get_password")
                 {
                     return this_character.password;
                 }
-                else if (temp == "set_file")
+                else if (flag == "set_file")
                 {
                     this_character = (character)change_obj;
                 }
-                else if (temp == "get_file")
+                else if (flag == "get_file")
                 {
                     return this_character;
                 }
-                else if (temp == "set_color")
+                else if (flag == "set_color")
                 {
                     this_character.is_color_on = !this_character.is_color_on;
                     if (this_character.is_color_on) return "Ok, you have turned color on.";
                     else return "Ok, you have turned color off.";
                 }
-                else if (temp == "get_color")
+                else if (flag == "get_color")
                 {
                     return this_character.is_color_on;
                 }
-                else if (temp == "set_gossip")
+                else if (flag == "set_gossip")
                 {
                     this_character.is_gossip_on = !this_character.is_gossip_on;
                     if (this_character.is_gossip_on) return "Ok, you are now listening to gossip.";
                     else return "Ok, you don't want to hear any gossip.";
                 }
-                else if (temp == "get_gossip")
+                else if (flag == "get_gossip")
                 {
                     return this_character.is_gossip_on;
                 }
-                else if (temp == "set_born")
+                else if (flag == "set_born")
                 {
                     this_character.born_on = (DateTime)change_obj;
                 }
-                else if (temp == "get_born")
+                else if (flag == "get_born")
                 {
                     return this_character.born_on;
                 }
-                else if (temp == "add_timespan")
+                else if (flag == "add_timespan")
                 {
                     this_character.total_time += (TimeSpan)change_obj;
                 }
-                else if (temp == "get_timespan")
+                else if (flag == "get_timespan")
                 {
                     return this_character.total_time;
                 }
-                else if (temp == "set_login_time")
+                else if (flag == "set_login_time")
                 {
                     this_character.logged_on_at = (DateTime)change_obj;
                 }
-                else if (temp == "get_login_time")
+                else if (flag == "get_login_time")
                 {
                     return this_character.logged_on_at;
                 }

@@ -44,7 +44,7 @@ namespace csharp_mud {
         private int  max_connections = 4,
                      connection_count = 0,
                      run_on_port = 4000;
-        private string path_one = "./characters",
+        private string characters_path = "./characters",
                        help_file = "./help.txt";
         private bool acceptingConnections = true;
 
@@ -313,20 +313,20 @@ namespace csharp_mud {
                                     (commands[0].ToLower() == "last".Substring(0,commands[0].Length) ) ){
                                     if( commands.Length > 1 && commands[1].Length > 2){
                                         string temp_name = commands[1].ToLower();
-                                        string temp_path_file = path_one + "/" + temp_name.Substring(0,1) + 
+                                        string temp_path_file = characters_path + "/" + temp_name.Substring(0,1) + 
                                                     string.Format(@"/{0}.cha", temp_name);
                                         if( valid_name(temp_name) && File.Exists(@temp_path_file) ){
                                             FileStream inf = new FileStream(temp_path_file, FileMode.Open, FileAccess.Read);
                                             BinaryFormatter binF = new BinaryFormatter();
-                                                character temp_presonaility = (character)binF.Deserialize(inf);
+                                                character temp_personality = (character)binF.Deserialize(inf);
                                             inf.Close();
                                             inf.Dispose();
                                             inf = null;
                                             binF = null;
-                                            temp_connection.sendto(0, temp_presonaility.logged_on_at.ToString() + " is the last time " 
+                                            temp_connection.sendto(0, temp_personality.logged_on_at.ToString() + " is the last time " 
                                                 + temp_name.Substring(0, 1).ToUpper() + temp_name.Substring(1, temp_name.Length-1)
                                                 + " has ventured near these parts.\r\n" );
-                                            temp_presonaility = null;
+                                            temp_personality = null;
                                         }
                                         else{
                                             temp_connection.sendto(0, temp_name.Substring(0, 1).ToUpper()
@@ -356,7 +356,7 @@ namespace csharp_mud {
                                 if( (commands[0].Length <= "quit!".Length) &&
                                     (commands[0].ToLower() == "quit!".Substring(0,commands[0].Length) ) ){
                                     if( commands[0].Length == 5 ){
-                                        string temp_path_file = path_one +"/"
+                                        string temp_path_file = characters_path +"/"
                                                             +((string)temp_connection.char_stats("get_name", null)).Substring(0,1).ToLower()+
                                             string.Format(@"/{0}.cha", ((string)temp_connection.char_stats("get_name", null)).ToLower());
                                         Directory.CreateDirectory(Path.GetDirectoryName(temp_path_file));
@@ -426,7 +426,7 @@ namespace csharp_mud {
                                     DateTime born = (DateTime)temp_connection.char_stats("get_born", null);
                                     TimeSpan total_time = (TimeSpan)temp_connection.char_stats("get_timespan", null);
                                     TimeSpan session_time = ( DateTime.Now - (DateTime)temp_connection.char_stats("get_login_time", null) );
-                                    string wowb = "System time: \r\n" + now.DayOfWeek + ", " + now 
+                                    string time_report = "System time: \r\n" + now.DayOfWeek + ", " + now 
                                         + "\r\n\r\nYou were born:\r\n" + born + "\r\n\r\nTime you've been adventuring: "
                                         + "\r\nDays: " + total_time.Days + " Hours: " + total_time.Hours
                                         + " Minutes: " + total_time.Minutes + " Seconds: " + total_time.Seconds
@@ -434,7 +434,7 @@ namespace csharp_mud {
                                         + session_time.Hours + " Minutes: " + session_time.Minutes
                                         + " Seconds: " + session_time.Seconds
                                         + "\r\n\r\n";
-                                    temp_connection.sendto(0, wowb);
+                                    temp_connection.sendto(0, time_report);
                                     command_leg = true;
                                 }
                             }break;
@@ -589,18 +589,18 @@ namespace csharp_mud {
                 }
             }
             if( !too_many_tries ){
-                string path_name = path_one + "/" + player_name.Substring(0,1).ToLower() + 
+                string path_name = characters_path + "/" + player_name.Substring(0,1).ToLower() + 
                                     string.Format(@"/{0}.cha", player_name.ToLower());
                 if( File.Exists( @path_name ) ){
                     FileStream file_in = new FileStream(path_name, FileMode.Open, FileAccess.Read );
-                    BinaryFormatter formo = new BinaryFormatter();
-                    character personality = (character)formo.Deserialize(file_in);
+                    BinaryFormatter binF = new BinaryFormatter();
+                    character personality = (character)binF.Deserialize(file_in);
                     temp_connection.char_stats("set_file", personality);
                     new_person = false;
                     file_in.Close();
                     file_in.Dispose();
                     file_in = null;
-                    formo = null;
+                    binF = null;
                 }
                 else{
                     temp_connection.char_stats("set_name", player_name);
@@ -784,7 +784,7 @@ namespace csharp_mud {
                     foreach( KeyValuePair<string, connection_info> one in all_sockets_list ){
                         if( one.Value.am_alive && one.Value.logged_in ){
                             save_count++;
-                            string temp_path_file = path_one +"/"
+                            string temp_path_file = characters_path +"/"
                                             + one.Key.Substring(0,1) +
                                             string.Format(@"/{0}.cha", one.Key);
                             Directory.CreateDirectory(Path.GetDirectoryName(temp_path_file));
@@ -898,12 +898,12 @@ namespace csharp_mud {
                     connection_info the_to;
                     if( all_sockets_list.TryGetValue(tell_to.ToLower(), out the_to)  ){
                        if( the_to.logged_in ){ 
-                            string wowb = "\r\n" + tell_from + " tells you, '" + (string)object_Three + "'";
+                            string tell_message = "\r\n" + tell_from + " tells you, '" + (string)object_Three + "'";
                             if( (bool)the_to.char_stats("get_color", null) ){
-                                the_to.sendto(0, color_b_green + wowb + color_reset);
+                                the_to.sendto(0, color_b_green + tell_message + color_reset);
                             }
                             else{
-                                the_to.sendto(0, wowb);
+                                the_to.sendto(0, tell_message);
                             }
                             return "\r\nYou tell, '" + (string)object_Three + "' to " + tell_to + ".";
                         }
@@ -979,17 +979,17 @@ namespace csharp_mud {
                     if(help_contents.ContainsKey("topics")){
                         help_contents.Remove("topics");
                     }
-                    int three = 1;
+                    int topic_count = 1;
                     string temp_topics = "";
-                    foreach( KeyValuePair<string, string> oner in help_contents ){
-                        if( three > 0 &&  three % 4 == 0){
-                            temp_topics = temp_topics + oner.Key + "\r\n";
+                    foreach( KeyValuePair<string, string> one in help_contents ){
+                        if( topic_count > 0 &&  topic_count % 4 == 0){
+                            temp_topics = temp_topics + one.Key + "\r\n";
                         }
                         else{
-                            temp_topics = temp_topics + oner.Key
-                                + "                  ".Substring(0, Math.Max(0, 18 - oner.Key.Length));
+                            temp_topics = temp_topics + one.Key
+                                + "                  ".Substring(0, Math.Max(0, 18 - one.Key.Length));
                         }
-                        three++;
+                        topic_count++;
                     }
                     temp_topics += "\r\n";
                     help_contents.Add("topics", temp_topics);
