@@ -28,7 +28,7 @@ namespace csharp_mud
 
         private void save_button_Click(object sender, EventArgs e)
         {
-            saved_label.Text = "Saved: " + (int)the_mud.all_Sockets("save_all", null, null, null);
+            saved_label.Text = "Saved: " + the_mud.all_Sockets("save_all", null, null, null);
         }
 
         private void send_button_Click(object sender, EventArgs e)

@@ -315,7 +315,7 @@ namespace csharp_mud {
                                         string temp_name = commands[1].ToLower();
                                         string temp_path_file = characters_path + "/" + temp_name.Substring(0,1) + 
                                                     string.Format(@"/{0}.cha", temp_name);
-                                        if( valid_name(temp_name) && File.Exists(@temp_path_file) ){
+                                        if( valid_name(temp_name) && File.Exists(temp_path_file) ){
                                             FileStream inf = new FileStream(temp_path_file, FileMode.Open, FileAccess.Read);
                                             BinaryFormatter binF = new BinaryFormatter();
                                                 character temp_personality = (character)binF.Deserialize(inf);
@@ -362,7 +362,7 @@ namespace csharp_mud {
                                         Directory.CreateDirectory(Path.GetDirectoryName(temp_path_file));
                                         FileStream outf = new FileStream(temp_path_file, FileMode.Create, FileAccess.Write );
                                         BinaryFormatter binB = new BinaryFormatter();
-                                            binB.Serialize(outf, (character)temp_connection.char_stats("get_file", null));
+                                            binB.Serialize(outf, temp_connection.char_stats("get_file", null));
                                         temp_connection.sendto(0, "\r\nYou have been saved.");
                                         outf.Close();
                                         outf.Dispose();
@@ -519,8 +519,7 @@ namespace csharp_mud {
             temp_connection = null;
             connection_count--;
         }
-        public void do_login(object _connected){
-            connection_info temp_connection = (connection_info)_connected;
+        public void do_login(connection_info temp_connection){
             string player_name = "", player_password = "";
             bool too_many_tries = false;
             int time_counter = 0, login_attempts = 0;
@@ -591,7 +590,7 @@ namespace csharp_mud {
             if( !too_many_tries ){
                 string path_name = characters_path + "/" + player_name.Substring(0,1).ToLower() + 
                                     string.Format(@"/{0}.cha", player_name.ToLower());
-                if( File.Exists( @path_name ) ){
+                if( File.Exists( path_name ) ){
                     FileStream file_in = new FileStream(path_name, FileMode.Open, FileAccess.Read );
                     BinaryFormatter binF = new BinaryFormatter();
                     character personality = (character)binF.Deserialize(file_in);
@@ -790,7 +789,7 @@ namespace csharp_mud {
                             Directory.CreateDirectory(Path.GetDirectoryName(temp_path_file));
                             FileStream outf = new FileStream(temp_path_file, FileMode.Create, FileAccess.Write );
                             BinaryFormatter binB = new BinaryFormatter();
-                            binB.Serialize(outf, (character)one.Value.char_stats("get_file", null) );
+                            binB.Serialize(outf, one.Value.char_stats("get_file", null) );
                             one.Value.sendto(0, "\r\nYou have been saved.");
                             outf.Close();
                             outf.Dispose();
@@ -832,7 +831,7 @@ namespace csharp_mud {
                                             one.Value.sendto(0, show_color_gossip);
                                         }
                                         else{
-                                            one.Value.sendto(0, (show_color_gossip_two));
+                                            one.Value.sendto(0, show_color_gossip_two);
                                         }
                                     }else{
                                         if( (string)object_One != (string)one.Value.char_stats("get_name", null) ){
@@ -867,7 +866,7 @@ namespace csharp_mud {
                                         one.Value.sendto(0, show_color_gossip);
                                     }
                                     else{
-                                        one.Value.sendto(0, (show_color_gossip_two));
+                                        one.Value.sendto(0, show_color_gossip_two);
                                     }
                                 }
                                 else{
